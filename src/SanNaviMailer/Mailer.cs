@@ -112,7 +112,7 @@ namespace SanNaviMailer
         {
             try
             {
-                oMsg.HTMLBody.Remove(0);
+                oMsg.HTMLBody = oMsg.HTMLBody.Remove(0);
             }
             catch (Exception ex)
             {

@@ -139,12 +139,13 @@ namespace Microsoft.Office.Interop.Word
         internal void Replace(int start, int end, string text)
         {
             Text = Text.Substring(0, start) + text + Text.Substring(end);
+            int shift = text.Length - (end - start);
             foreach (Field field in Fields)
             {
                 if (field.Start >= end)
-                    field.Start += text.Length - (end - start);
+                    field.Start += shift;
                 if (field.End >= end)
-                    field.End += text.Length - (end - start);
+                    field.End += shift;
             }
             Changed?.Invoke();
         }
@@ -190,10 +191,11 @@ namespace Microsoft.Office.Interop.Word
             List<string> objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", null,
                 "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>" };
             List<string> pages = new List<string>();
-            for (int i = 0; i < Paragraphs.Length; i += 50)
+            string[] lines = Paragraphs;
+            for (int i = 0; i < lines.Length; i += 50)
             {
                 StringBuilder content = new StringBuilder("BT /F1 12 Tf 14 TL 72 750 Td\n");
-                foreach (string line in Paragraphs.Skip(i).Take(50))
+                foreach (string line in lines.Skip(i).Take(50))
                     content.Append("(" + line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)") + ") Tj T*\n");
                 content.Append("ET");
                 objects.Add("<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream");

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -56,7 +57,14 @@ namespace SanNaviMailer.Tests
                     }
                 };
                 timer.Start();
-                calls();
+                // Mono's X11 driver takes this lock when a thread makes its first window. Holding it during the calls
+                // keeps each wait dialog from drawing before CloseWaitForm aborts its thread: a thread aborted while it
+                // drew left libgdiplus objects that were then freed twice (cairo_destroy), and a dialog that joined the
+                // open forms while a message box went through them made ShowDialog throw.
+                object queues = ((Hashtable)typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11")
+                    .GetField("MessageQueues", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).SyncRoot;
+                lock (queues)
+                    calls();
             }
             return messages;
         }
@@ -161,8 +169,11 @@ namespace SanNaviMailer.Tests
             File.WriteAllText(file, "quarterly report");
             Mailer mailer = new Mailer();
             Attachments attachments = mailer.GetMailItem().Attachments;
-            mailer.AddZipFileAttachment(file, "Archive");
-            mailer.AddZipFileAttachment(file, "");
+            Assert.Empty(Messages(() =>
+            {
+                mailer.AddZipFileAttachment(file, "Archive");
+                mailer.AddZipFileAttachment(file, "");
+            }));
 
             Assert.Equal("Archive.zip", attachments[1].FileName);
             Assert.Equal("report.zip", attachments[2].FileName);
@@ -180,7 +191,7 @@ namespace SanNaviMailer.Tests
             File.WriteAllText(Path.Combine(folder, "sub", "b.txt"), "below");
             Mailer mailer = new Mailer();
             Attachments attachments = mailer.GetMailItem().Attachments;
-            mailer.AddZipFolderAttachment(folder, "Docs");
+            Assert.Empty(Messages(() => mailer.AddZipFolderAttachment(folder, "Docs")));
             Assert.Equal("Docs.zip", attachments[1].FileName);
             Assert.Equal("top", Unzip(Path.Combine(Path.GetTempPath(), "Docs.zip"), "a.txt"));
 
@@ -215,12 +226,12 @@ namespace SanNaviMailer.Tests
         {
             Mailer mailer = new Mailer();
             mailer.AddHTMLBody("Hello");
-            mailer.AddBodyFromWordDoc(Docx, true);
+            Assert.Empty(Messages(() => mailer.AddBodyFromWordDoc(Docx, true)));
             Assert.Equal("Hello\r\nDear Ivan Petrov,\r\nOur offer & terms are attached.\r\n", mailer.GetMailItem().Body);
 
             mailer = new Mailer();
             mailer.AddHTMLBody("Hello");
-            mailer.AddBodyFromWordDoc(Docx, false);
+            Assert.Empty(Messages(() => mailer.AddBodyFromWordDoc(Docx, false)));
             Assert.Equal("Dear Ivan Petrov,\r\nOur offer & terms are attached.\r\n", mailer.GetMailItem().Body);
         }
 
@@ -228,7 +239,7 @@ namespace SanNaviMailer.Tests
         public void AddWordDocAsPdfAttachmentAttachesThePdfUnderItsName()
         {
             Mailer mailer = new Mailer();
-            mailer.AddWordDocAsPdfAttachment(Docx, "Offer");
+            Assert.Empty(Messages(() => mailer.AddWordDocAsPdfAttachment(Docx, "Offer")));
 
             string pdf = File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "Offer.pdf"));
             Assert.StartsWith("%PDF-", pdf);

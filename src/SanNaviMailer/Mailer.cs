@@ -280,13 +280,11 @@ namespace SanNaviMailer
                 object missing = Missing.Value;
                 object readOnly = true;
                 object isVisible = false;
-                object dialogVisible = 0;
                 object convert = false;
                 object format = WdSaveFormat.wdFormatFilteredHTML;
                 // The document is also saved as filtered HTML under a GUID-named file in the temp
                 // folder, before its merge fields are replaced.
                 object saveFileHTML = GetTempFilePathWithExtension(".htm", "");
-                object strBodyTemp = oMsg.HTMLBody;
 
                 Outlook.Inspector objInspector = oMsg.GetInspector;
                 Microsoft.Office.Interop.Word.Application word;
@@ -383,7 +381,6 @@ namespace SanNaviMailer
             object readOnly = false;
             object missing = Missing.Value;
             object isVisible = true;
-            object dialogVisible = (object)0;
 
             CreateThread();
             try

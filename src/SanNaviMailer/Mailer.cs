@@ -310,9 +310,8 @@ namespace SanNaviMailer
                 if (docEditorTemp == null)
                 {
                     objInspector.Activate();
-                    Outlook.OlInspectorClose sae = Outlook.OlInspectorClose.olDiscard;
                     docEditorTemp = (Word.Document)objInspector.WordEditor;
-                    objInspector.Close(sae);
+                    objInspector.Close(Outlook.OlInspectorClose.olDiscard);
                 }
 
                 if (AddInTheEnd)

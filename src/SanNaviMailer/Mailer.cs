@@ -375,23 +375,23 @@ namespace SanNaviMailer
             // wait dialog is never shown.
             Microsoft.Office.Interop.Word.ApplicationClass application = new Microsoft.Office.Interop.Word.ApplicationClass();
             _Document document = null;
-            // The same false value is used as ReadOnly when opening and as SaveChanges in Close
+            // The same false value is used as Visible when opening and as SaveChanges in Close
             // and Quit below.
-            object readOnly = false;
+            object isVisible = false;
             object missing = Missing.Value;
-            object isVisible = true;
+            object readOnly = true;
 
             CreateThread();
             try
             {
                 object file = WordFullFileName;
 
-                // Argument 3 receives isVisible (true), which is Word's ReadOnly position, so the
-                // document opens read-only. Argument 12, Visible, receives false.
-                document = application.Documents.Open(ref file, ref missing, ref isVisible,
+                // Argument 3 is ReadOnly and argument 12 is Visible, so Word opens the document
+                // read-only and hidden.
+                document = application.Documents.Open(ref file, ref missing, ref readOnly,
                     ref missing, ref missing, ref missing,
                     ref missing, ref missing, ref missing,
-                    ref missing, ref missing, ref readOnly,
+                    ref missing, ref missing, ref isVisible,
                     ref missing, ref missing, ref missing,
                     ref missing);
 
@@ -439,12 +439,12 @@ namespace SanNaviMailer
                 // Word processes are not left running.
                 if (document != null)
                 {
-                    document.Close(ref readOnly, ref missing, ref missing);
+                    document.Close(ref isVisible, ref missing, ref missing);
                     document = null;
                 }
                 if (application != null)
                 {
-                    application.Quit(ref readOnly, ref missing, ref missing);
+                    application.Quit(ref isVisible, ref missing, ref missing);
                     application = null;
                 }
                 System.GC.Collect();

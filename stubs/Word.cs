@@ -23,11 +23,22 @@ namespace Microsoft.Office.Interop.Word
 
     public class Application
     {
+        /// <summary>
+        /// How many applications have been started and not quit, as Word processes left running would be.
+        /// </summary>
+        public static int Running;
+
+        public Application()
+        {
+            Running++;
+        }
+
         public Documents Documents { get; } = new Documents();
 
         public void Quit(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument)
         {
             Documents.Loaded.Clear();
+            Running--;
         }
     }
 

@@ -274,25 +274,26 @@ namespace SanNaviMailer
             // swallows errors, CloseWaitForm is reached on both success and failure.
             action = "Creating a body. ";
             CreateThread();
+            Microsoft.Office.Interop.Word.Application word = null;
+            Word._Document SourceD = null;
+            object missing = Missing.Value;
+            object convert = false;
             try
             {
                 object objFileName = FileName;
-                object missing = Missing.Value;
                 object readOnly = true;
                 object isVisible = false;
-                object convert = false;
                 object format = WdSaveFormat.wdFormatFilteredHTML;
                 // The document is also saved as filtered HTML under a GUID-named file in the temp
                 // folder, before its merge fields are replaced.
                 object saveFileHTML = GetTempFilePathWithExtension(".htm", "");
 
                 Outlook.Inspector objInspector = oMsg.GetInspector;
-                Microsoft.Office.Interop.Word.Application word;
 
                 word = new Microsoft.Office.Interop.Word.Application();
                 // Argument 3 is ReadOnly and argument 12 is Visible, so Word opens the source
                 // read-only and hidden.
-                Word._Document SourceD = word.Documents.Open(ref objFileName, ref missing, ref readOnly, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref isVisible, ref missing, ref missing, ref missing, ref missing);
+                SourceD = word.Documents.Open(ref objFileName, ref missing, ref readOnly, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref isVisible, ref missing, ref missing, ref missing, ref missing);
                 SourceD.SaveAs(ref saveFileHTML, ref format, ref missing, ref missing, ref missing, ref missing, ref convert, ref missing, ref convert, ref convert, ref convert, ref missing, ref missing, ref missing, ref missing, ref missing);
 
                 // Merge fields are turned into plain text first, so the pasted content is static
@@ -332,7 +333,16 @@ namespace SanNaviMailer
                     // document's content.
                     docEditorTemp.Content.Paste();
                 }
-
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+                Arranged = false;
+            }
+            finally
+            {
+                // The finally block closes the source and quits Word even after a failure, so
+                // Word processes are not left running.
                 if (SourceD != null)
                 {
                     // Passing false as SaveChanges closes the source without writing changes back,
@@ -345,14 +355,6 @@ namespace SanNaviMailer
                     word.Quit(ref convert, ref missing, ref missing);
                     word = null;
                 }
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message);
-                Arranged = false;
-            }
-            finally
-            {
                 // Collect and wait run twice. Objects whose finalizers ran in the first pass can
                 // only be reclaimed in the second, which lets the COM references to Word be
                 // released.

@@ -258,6 +258,7 @@ namespace SanNaviMailer.Tests
                 mailer.AddBodyFromWordDoc(missing, true);
                 mailer.AddWordDocAsPdfAttachment(missing, "Missing");
             }).Count);
+            Assert.Equal(0, Microsoft.Office.Interop.Word.Application.Running);
             Assert.Equal(0, mailer.GetMailItem().Attachments.Count);
             Assert.Equal("", Output(mailer.Send));
         }
